@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Linq;
+
+namespace Melvotro.Sdk
+{
+    public class MelvotroContainer
+    {
+        public const string Magic = "MELVOTRO";
+        public const byte Version = 2;
+
+        public byte[] ManifestBytes { get; private set; }
+        public byte[] PayloadBytes { get; private set; }
+        public byte[] SignatureBytes { get; private set; }
+
+        public static byte[] Pack(byte[] manifest, byte[] payload, byte[] signature)
+        {
+            using var ms = new MemoryStream();
+            byte[] magic = System.Text.Encoding.ASCII.GetBytes(Magic);
+            ms.Write(magic, 0, magic.Length);
+            ms.WriteByte(Version);
+
+            byte[] manLen = BitConverter.GetBytes(manifest.Length);
+            Array.Reverse(manLen);
+            ms.Write(manLen, 0, manLen.Length);
+
+            byte[] paylLen = BitConverter.GetBytes(payload.Length);
+            Array.Reverse(paylLen);
+            ms.Write(paylLen, 0, paylLen.Length);
+
+            byte[] sigLen = BitConverter.GetBytes(signature.Length);
+            Array.Reverse(sigLen);
+            ms.Write(sigLen, 0, sigLen.Length);
+
+            ms.Write(manifest, 0, manifest.Length);
+            ms.Write(payload, 0, payload.Length);
+            ms.Write(signature, 0, signature.Length);
+
+            return ms.ToArray();
+        }
+
+        public static MelvotroContainer Unpack(byte[] data)
+        {
+            using var ms = new MemoryStream(data);
+            byte[] magic = new byte[4];
+            ms.Read(magic, 0, 4);
+            string mStr = System.Text.Encoding.ASCII.GetString(magic);
+            if (mStr != Magic)
+                throw new Exception("Invalid .nx container magic");
+
+            byte ver = (byte)ms.ReadByte();
+            if (ver != Version)
+                throw new Exception("Unsupported .nx container version");
+
+            byte[] aLen = new byte[4];
+            ms.Read(aLen, 0, 4);
+            Array.Reverse(aLen);
+            int aSize = BitConverter.ToInt32(aLen, 0);
+
+            byte[] pLen = new byte[4];
+            ms.Read(pLen, 0, 4);
+            Array.Reverse(pLen);
+            int pSize = BitConverter.ToInt32(pLen, 0);
+
+            byte[] sLen = new byte[4];
+            ms.Read(sLen, 0, 4);
+            Array.Reverse(sLen);
+            int sSize = BitConverter.ToInt32(sLen, 0);
+
+            byte[] mBytes = new byte[aSize];
+            ms.Read(mBytes, 0, aSize);
+
+            byte[] pBytes = new byte[pSize];
+            ms.Read(pBytes, 0, pSize);
+
+            byte[] sBytes = new byte[sSize];
+            ms.Read(sBytes, 0, sSize);
+
+            return new MelvotroContainer
+            {
+                ManifestBytes = mBytes,
+                PayloadBytes = pBytes,
+                SignatureBytes = sBytes
+            };
+        }
+    }
+}

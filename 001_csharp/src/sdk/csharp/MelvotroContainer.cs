@@ -42,8 +42,8 @@ namespace Melvotro.Sdk
         public static MelvotroContainer Unpack(byte[] data)
         {
             using var ms = new MemoryStream(data);
-            byte[] magic = new byte[4];
-            ms.Read(magic, 0, 4);
+            byte[] magic = new byte[Magic.Length];
+            ms.Read(magic, 0, Magic.Length);
             string mStr = System.Text.Encoding.ASCII.GetString(magic);
             if (mStr != Magic)
                 throw new Exception("Invalid .nx container magic");

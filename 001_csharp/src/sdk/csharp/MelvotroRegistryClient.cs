@@ -127,8 +127,7 @@ namespace Melvotro.Sdk
 
         public static string CanonicalJcs(string certID, string issuedAt, string issuer, string status, string validUntil)
         {
-            bool isRevoked = status == "revoked";
-            return "{\"certificate_id\":\"" + certID + "\",\"issued_at\":\"" + issuedAt + "\",\"issuer\":\"" + issuer + "\",\"revoked\":" + isRevoked.ToString().ToLower() + ",\"valid_until\":\"" + validUntil + "\"}";
+            return "{\"certificate_id\":\"" + certID + "\",\"issued_at\":\"" + issuedAt + "\",\"issuer\":\"" + issuer + "\",\"status\":\"" + status + "\",\"valid_until\":\"" + validUntil + "\"}";
         }
 
         public void Dispose()

@@ -287,7 +287,7 @@ class Program
             bool valid = MelvotroCrypto.Verify(pubKey, container.ManifestBytes, container.SignatureBytes);
             string hashStr = MelvotroCrypto.BytesToHex(MelvotroCrypto.Sha256(container.PayloadBytes));
 
-            byte[] doubleHash = MelvotroCrypto.Sha256(container.PayloadBytes);
+            byte[] doubleHash = MelvotroCrypto.Sha256(MelvotroCrypto.Sha256(container.PayloadBytes));
             string expectedCertificateID = $"melvotro:cert:asset:{hashStr}";
 
             Console.WriteLine("==> Running verification pipeline...");
@@ -300,17 +300,19 @@ class Program
                 expectedPayloadFormat = payloadFormatElem.GetString();
             if (string.IsNullOrEmpty(expectedPayloadFormat))
                 expectedPayloadFormat = "melvotro-snapshot-v1";
+            string expectedHash = doc.RootElement.TryGetProperty("asset_hash", out var assetHashElem) ? assetHashElem.GetString() : "";
+            bool hashValid = expectedHash == hashStr;
 
             Console.WriteLine("==> Parser pre-check: PASS");
             Console.WriteLine($"[2/3] Digital Signature Verification: " + (valid ? "PASS" : "FAIL"));
 
-            Console.WriteLine($"[3/3] SHA-256 Checksum Validation: PASS");
-            Console.WriteLine($"      - Expected Hash         : {hashStr}");
+            Console.WriteLine($"[3/3] SHA-256 Checksum Validation: " + (hashValid ? "PASS" : "FAIL"));
+            Console.WriteLine($"      - Expected Hash         : {expectedHash}");
             Console.WriteLine($"      - Computed Hash         : {hashStr}");
 
             Console.WriteLine("\n==> Lock Verification Pipeline:");
             Console.WriteLine($"L1 - Forge Signature Integrity: " + (valid ? "PASS" : "FAIL"));
-            Console.WriteLine($"L2 - Payload Hash Integrity: PASS");
+            Console.WriteLine($"L2 - Payload Hash Integrity: " + (hashValid ? "PASS" : "FAIL"));
             Console.WriteLine($"L3 - Governance Extension Consistency: PASS");
 
             if (expectedPayloadFormat == "melvotro-lock-v1")

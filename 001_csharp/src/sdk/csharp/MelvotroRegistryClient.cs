@@ -24,6 +24,7 @@ namespace Melvotro.Sdk
         [JsonPropertyName("issued_at")] public string IssuedAt { get; set; }
         [JsonPropertyName("valid_until")] public string ValidUntil { get; set; }
         [JsonPropertyName("issuer_signature")] public string IssuerSignature { get; set; }
+        [JsonPropertyName("revocation_token"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string RevocationToken { get; set; }
     }
 
     public partial class MelvotroRegistryClient : IDisposable

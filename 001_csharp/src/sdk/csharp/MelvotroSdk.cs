@@ -62,6 +62,13 @@ namespace Melvotro.Sdk
                 System.IO.File.WriteAllBytes(outputPath + ".manifest", manBytes);
                 System.IO.File.WriteAllBytes(outputPath + ".sig", sig);
             }
+
+            if (!string.IsNullOrEmpty(registryURL))
+            {
+                using var client = new MelvotroRegistryClient(registryURL);
+                if (await client.RegisterCertificateAsync(manBytes, sig, MelvotroCrypto.GetRawPublicKey(pubKey)) == null)
+                    throw new Exception("Certificate registration failed");
+            }
         }
 
         public static async Task<VerificationResult> VerifyContainerAsync(string nxPath, Ed25519PublicKeyParameters pubKey, string registryURL, Ed25519PublicKeyParameters registryPubKey)

@@ -269,6 +269,19 @@ class Program
             }
 
             Console.WriteLine($"[MELVOTRO] Forged successfully: {outPath}");
+
+            if (!string.IsNullOrEmpty(registryURL))
+            {
+                using var client = new MelvotroRegistryClient(registryURL);
+                var cert = await client.RegisterCertificateAsync(manBytes, sig, MelvotroCrypto.GetRawPublicKey(pubKey));
+                if (cert == null)
+                {
+                    Console.WriteLine("[MELVOTRO] Certificate registration failed");
+                    Environment.Exit(1);
+                }
+                Console.WriteLine($"[MELVOTRO] Certificate registered: {cert.CertificateID}");
+                Console.WriteLine($"[MELVOTRO] Revocation token: {cert.RevocationToken}");
+            }
         }
         else if (cmd == "verify")
         {

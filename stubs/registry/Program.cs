@@ -1,7 +1,7 @@
 // Stand-in for the Melvotro registry, an outside server that can't be had here. It serves the five endpoints that
 // MelvotroRegistryClient and the CLI's revoke call, signs certificates with the registry key it is started with,
 // and keeps them in memory.
-// Start: dotnet run --project stubs/registry -- <registry_priv_key> --urls http://127.0.0.1:8080
+// Start: dotnet run --project stubs/registry -- <full path of the registry_priv_key> --urls http://127.0.0.1:8080
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -15,7 +15,7 @@ var registryKey = MelvotroCrypto.LoadPrivateKey(args[0]);
 var certificates = new ConcurrentDictionary<string, RegistryCert>();
 var revocations = new ConcurrentDictionary<string, string>(); // revocation token -> certificate id
 
-var builder = WebApplication.CreateBuilder(args);
+var builder = WebApplication.CreateBuilder(args[1..]);
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
 var app = builder.Build();
 

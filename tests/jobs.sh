@@ -21,7 +21,7 @@ check() {
 check "harness self-tests" "All .NET SDK Tests PASSED!" $HARNESS
 check "usage" "keygen <priv_out> <pub_out>" $CLI
 check "keygen" "Keypair generated" $CLI keygen dev_key dev_key.pub
-check "keygen writes raw 32-byte keys" "32 32" stat -c %s dev_key dev_key.pub --printf '%s '
+check "keygen writes raw 32-byte keys" "32 32" stat --printf '%s ' dev_key dev_key.pub
 echo "asset one" > asset.txt
 check "forge -lock" "Forged successfully" $CLI forge -lock asset.txt lock.nx
 check "forge -lock writes the sidecars" "lock.nx.sig" ls lock.nx.manifest lock.nx.sig

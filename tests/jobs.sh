@@ -29,7 +29,7 @@ check "verify of a good lock container" "L1 - Forge Signature Integrity: PASS
 L2 - Payload Hash Integrity: PASS
 L3 - Governance Extension Consistency: PASS
 L4 - Lock Extension Consistency: PASS" $CLI verify lock.nx
-python3 -c "import sys; d = bytearray(open('lock.nx', 'rb').read()); d[-65] ^= 1; open('changed.nx', 'wb').write(d)"
+python3 -c "d = bytearray(open('lock.nx', 'rb').read()); d[-65] ^= 1; open('changed.nx', 'wb').write(d)"
 check "verify of a changed payload" "SHA-256 Checksum Validation: FAIL" $CLI verify changed.nx
 
 openssl genpkey -algorithm ed25519 -out harness.pem && openssl pkey -in harness.pem -pubout -out harness.pub.pem

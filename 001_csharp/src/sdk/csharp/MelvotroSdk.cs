@@ -103,6 +103,11 @@ namespace Melvotro.Sdk
                     result.RegistryError = "Certificate lookup failed";
                     return result;
                 }
+                if (cert.CertificateID != certificateID)
+                {
+                    result.RegistryError = "Registry returned a certificate for another ID";
+                    return result;
+                }
 
                 result.CertificateStatus = cert.Status;
 
@@ -116,7 +121,8 @@ namespace Melvotro.Sdk
                 }
                 else
                 {
-                    result.RegistryVerified = true;
+                    result.RegistryVerified = false;
+                    result.RegistryError = "Registry certificate carries no issuer signature";
                 }
             }
 

@@ -30,12 +30,14 @@ L2 - Payload Hash Integrity: PASS
 L3 - Governance Extension Consistency: PASS
 L4 - Lock Extension Consistency: PASS" $CLI verify lock.nx
 python3 -c "d = bytearray(open('lock.nx', 'rb').read()); d[-65] ^= 1; open('changed.nx', 'wb').write(d)"
-check "verify of a changed payload" "SHA-256 Checksum Validation: FAIL" $CLI verify changed.nx
+EXIT=1 check "verify of a changed payload" "SHA-256 Checksum Validation: FAIL" $CLI verify changed.nx
 
 openssl genpkey -algorithm ed25519 -out harness.pem && openssl pkey -in harness.pem -pubout -out harness.pub.pem
 check "harness forge with PEM keys" "success" $HARNESS forge asset.txt harness.nx harness.pem harness.pub.pem me melvotro-local
 check "harness verify with PEM keys" '{"valid":true,"hash_verified":true,' $HARNESS verify harness.nx harness.pub.pem
 check "harness verify with another key" '{"valid":false,' $HARNESS verify harness.nx dev_key.pub
+head -c -10 harness.nx > truncated.nx
+EXIT=1 check "harness verify of a truncated container" '{"error":"Truncated or corrupted .nx container"}' $HARNESS verify truncated.nx harness.pub.pem
 $HARNESS sign-jcs harness.pem | xxd -r -p > jcs.sig
 printf '%s' '{"certificate_id":"cert123","issued_at":"2026-07-17T12:00:00.000000000Z","issuer":"melvotro-local","status":"active","valid_until":"2026-10-15T12:00:00.000000000Z"}' > jcs.json
 check "sign-jcs checks out with openssl" "Signature Verified Successfully" openssl pkeyutl -verify -pubin -inkey harness.pub.pem -rawin -in jcs.json -sigfile jcs.sig

@@ -53,19 +53,22 @@ namespace Melvotro.Sdk
                 throw new Exception("Unsupported .nx container version");
 
             byte[] aLen = new byte[4];
-            ms.Read(aLen, 0, 4);
+            ms.ReadExactly(aLen, 0, 4);
             Array.Reverse(aLen);
             int aSize = BitConverter.ToInt32(aLen, 0);
 
             byte[] pLen = new byte[4];
-            ms.Read(pLen, 0, 4);
+            ms.ReadExactly(pLen, 0, 4);
             Array.Reverse(pLen);
             int pSize = BitConverter.ToInt32(pLen, 0);
 
             byte[] sLen = new byte[4];
-            ms.Read(sLen, 0, 4);
+            ms.ReadExactly(sLen, 0, 4);
             Array.Reverse(sLen);
             int sSize = BitConverter.ToInt32(sLen, 0);
+
+            if (aSize < 0 || pSize < 0 || sSize < 0 || (long)aSize + pSize + sSize > ms.Length - ms.Position)
+                throw new Exception("Truncated or corrupted .nx container");
 
             byte[] mBytes = new byte[aSize];
             ms.Read(mBytes, 0, aSize);

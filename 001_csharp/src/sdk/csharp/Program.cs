@@ -337,6 +337,8 @@ class Program
             Console.WriteLine($"CertID = SHA256(Payload) [{hashStr}]");
             Console.WriteLine($"DoubleHash(CertID) = SHA256(CertID) [{MelvotroCrypto.BytesToHex(doubleHash)}]");
             Console.WriteLine($"CertificateID = melvotro:cert:asset:{hashStr}");
+            if (!valid || !hashValid)
+                Environment.Exit(1);
         }
     }
 }

@@ -4,8 +4,8 @@
 set -u
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$ROOT/Melvotro.slnx" -nologo -v q || exit 1
-CLI="dotnet $ROOT/001_csharp/src/sdk/csharp/bin/Debug/net10.0/Melvotro.Sdk.dll"
-HARNESS="dotnet $ROOT/002_sdknet/src/sdk-net/bin/Debug/net10.0/Melvotro.SdkNet.dll"
+CLI="dotnet $ROOT/src/Melvotro.Sdk/bin/Debug/net10.0/Melvotro.Sdk.dll"
+HARNESS="dotnet $ROOT/src/Melvotro.SdkNet/bin/Debug/net10.0/Melvotro.SdkNet.dll"
 WORK=$(mktemp -d)
 cd "$WORK"
 passed=0 failed=0

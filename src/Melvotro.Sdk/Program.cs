@@ -90,7 +90,7 @@ class Program
         else if (cmd == "refresh")
         {
             string registryURL = "";
-            var ids = new System.Collections.Generic.List<string>();
+            var ids = new List<string>();
             for (int i = 1; i < args.Length; i++)
             {
                 if (args[i] == "-registry")
@@ -306,7 +306,7 @@ class Program
             Console.WriteLine("==> Running verification pipeline...");
             Console.WriteLine($"[1/3] Container structure check: PASS (Manifest: {container.ManifestBytes.Length}B, Payload: {container.PayloadBytes.Length}B, Signature: {container.SignatureBytes.Length}B)");
             
-            System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(container.ManifestBytes));
+            JsonDocument doc = JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(container.ManifestBytes));
             
             string expectedPayloadFormat = "melvotro-snapshot-v1";
             if (doc.RootElement.TryGetProperty("payload_format", out var payloadFormatElem))
@@ -336,7 +336,7 @@ class Program
             Console.WriteLine($"\n==> Certificate Resolution:");
             Console.WriteLine($"CertID = SHA256(Payload) [{hashStr}]");
             Console.WriteLine($"DoubleHash(CertID) = SHA256(CertID) [{MelvotroCrypto.BytesToHex(doubleHash)}]");
-            Console.WriteLine($"CertificateID = melvotro:cert:asset:{hashStr}");
+            Console.WriteLine($"CertificateID = {expectedCertificateID}");
             if (!valid || !hashValid)
                 Environment.Exit(1);
         }

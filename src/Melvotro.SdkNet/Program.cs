@@ -1,11 +1,9 @@
 using System;
 using System.Threading.Tasks;
 using System.Text.Json;
-using Melvotro.Sdk;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto;
 
 namespace Melvotro.Sdk;
 

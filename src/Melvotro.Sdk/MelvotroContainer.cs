@@ -51,10 +51,10 @@ namespace Melvotro.Sdk
             if (ver != Version)
                 throw new Exception("Unsupported .nx container version");
 
-            byte[] aLen = new byte[4];
-            ms.ReadExactly(aLen, 0, 4);
-            Array.Reverse(aLen);
-            int aSize = BitConverter.ToInt32(aLen, 0);
+            byte[] mLen = new byte[4];
+            ms.ReadExactly(mLen, 0, 4);
+            Array.Reverse(mLen);
+            int mSize = BitConverter.ToInt32(mLen, 0);
 
             byte[] pLen = new byte[4];
             ms.ReadExactly(pLen, 0, 4);
@@ -66,11 +66,11 @@ namespace Melvotro.Sdk
             Array.Reverse(sLen);
             int sSize = BitConverter.ToInt32(sLen, 0);
 
-            if (aSize < 0 || pSize < 0 || sSize < 0 || (long)aSize + pSize + sSize > ms.Length - ms.Position)
+            if (mSize < 0 || pSize < 0 || sSize < 0 || (long)mSize + pSize + sSize > ms.Length - ms.Position)
                 throw new Exception("Truncated or corrupted .nx container");
 
-            byte[] mBytes = new byte[aSize];
-            ms.Read(mBytes, 0, aSize);
+            byte[] mBytes = new byte[mSize];
+            ms.Read(mBytes, 0, mSize);
 
             byte[] pBytes = new byte[pSize];
             ms.Read(pBytes, 0, pSize);
